@@ -1,0 +1,126 @@
+using Microsoft.AspNetCore.SignalR.Client;
+using Dispatch.DataSync.Application.Configuration;
+using Dispatch.DataSync.Application.Interfaces;
+using Dispatch.DataSync.Application.Models;
+using Dispatch.DataSync.Domain.Exceptions;
+using Microsoft.Extensions.Options;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.IO;
+
+namespace Dispatch.DataSync.Infrastructure.RealTime;
+
+/// <summary>
+/// Subscribes to server-side sync status for one tenant and operation, and reports the final
+/// outcome through a callback. Each StartConnection call replaces the stored connection, so only
+/// the most recent one can be closed.
+/// </summary>
+public class DataSyncHubClient : IRealTimeClient
+{
+    private readonly IOptions<ApiOptions> _apiOptions;
+    private readonly IOptions<StorageOptions> _storageOptions;
+    private readonly IStorageClient _storage;
+    private readonly ILogger<DataSyncHubClient> _logger;
+    private HubConnection? _connection;
+
+    public DataSyncHubClient(
+        IOptions<ApiOptions> apiOptions,
+        IOptions<StorageOptions> storageOptions,
+        IStorageClient storage,
+        ILogger<DataSyncHubClient> logger)
+    {
+        _apiOptions = apiOptions;
+        _storageOptions = storageOptions;
+        _storage = storage;
+        _logger = logger;
+    }
+
+    public async Task StartConnection(string tenantId, string operation, Action<bool, string?> callback, CancellationToken cancellationToken)
+    {
+        _connection = new HubConnectionBuilder()
+            .WithUrl(_apiOptions.Value.Url + "/status")
+            .WithAutomaticReconnect()
+            .Build();
+
+        _connection.Reconnecting += error =>
+        {
+            _logger.LogWarning("Server connection lost ({error}), reconnecting...", error?.Message);
+            return Task.CompletedTask;
+        };
+
+        _connection.Reconnected += connectionId =>
+        {
+            _logger.LogInformation("Server reconnected ({id}).", connectionId);
+            return Task.CompletedTask;
+        };
+
+        _connection.Closed += error =>
+        {
+            if (error != null)
+            {
+                _logger.LogError("Server disconnected ({error}).", error.Message);
+                // The exception is thrown inside the Closed handler, so the StartConnection caller
+                // never receives it.
+                throw new DisconnectedException(error.Message, error);
+            }
+
+            return Task.CompletedTask;
+        };
+
+        // Terminal statuses close the connection before anything else is done. Any other status is
+        // only logged, and an empty message is skipped.
+        _connection.On<SyncStatus>("ReceiveSyncStatusUpdateAsync", async update =>
+        {
+            switch (update.Status)
+            {
+                case "ExportDone":
+                    await CloseConnectionAsync(update.TenantId);
+                    // The file name is built from local time to the minute. A second export for
+                    // the same tenant in the same minute uses the same path.
+                    var downloadPath = Path.Combine(_storageOptions.Value.BacpacExportPath, $"{update.TenantId}-export_{DateTime.Now:yyyy-MM-dd_HH-mm}.bacpac");
+                    // For ExportDone, the message is treated as the storage location of the export
+                    // and must be non-null.
+                    await _storage.DownloadAsync(update.Message!, downloadPath, cancellationToken);
+                    _logger.LogInformation("Export finished! You can find the backup file at: {DownloadPath}", downloadPath);
+                    callback(true, null);
+                    break;
+                case "SnapshotDone":
+                    await CloseConnectionAsync(update.TenantId);
+                    _logger.LogInformation("{Message}", update.Message);
+                    callback(true, null);
+                    break;
+                case "Failed":
+                    await CloseConnectionAsync(update.TenantId);
+                    _logger.LogError("Synchronization failed: {Message}.", update.Message);
+                    callback(false, update.Message);
+                    break;
+                default:
+                    if (!string.IsNullOrEmpty(update.Message))
+                    {
+                        _logger.LogInformation("{Message}", update.Message);
+                    }
+                    break;
+            }
+        });
+
+        // The status handler is registered before the connection starts, so no update that arrives
+        // right after subscribing is lost.
+        await _connection.StartAsync(cancellationToken);
+        await _connection.InvokeAsync("SubscribeAsync", tenantId, operation, cancellationToken);
+    }
+
+    /// <summary>
+    /// Closing happens only while the connection is Connected. During a reconnect it is left open
+    /// and its subscription stays in place.
+    /// </summary>
+    private async Task CloseConnectionAsync(string tenantId)
+    {
+        if (_connection is not null && _connection.State == HubConnectionState.Connected)
+        {
+            await _connection.InvokeAsync("UnsubscribeAsync", tenantId);
+            await _connection.DisposeAsync();
+        }
+    }
+}
