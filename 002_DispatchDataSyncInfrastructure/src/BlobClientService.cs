@@ -49,23 +49,18 @@ public class BlobClientService(TokenCredential credential) : IStorageClient
     }
 
     /// <summary>
-    /// Returns false when the blob does not exist. The local file is opened before the existence
-    /// check, so it is created (or left as it was) even on a false result.
+    /// Returns false when the blob does not exist, without touching the local file. Otherwise the local
+    /// file is replaced and holds exactly the blob.
     /// </summary>
     public async Task<bool> DownloadAsync(string remotePath, string localPath, CancellationToken cancellationToken = default)
     {
         // Create a BlobClient
         var blobClient = new BlobClient(new(remotePath), _credential);
 
-        // Create a local file stream to write the blob contents to
-        using var localFileStream = File.OpenWrite(localPath);
-
-        // Download the blob contents to the local file stream
+        // Download the blob contents to the local file
         if (await blobClient.ExistsAsync(cancellationToken))
         {
-            // File.OpenWrite does not truncate, so a shorter download over a longer existing file
-            // leaves its old tail bytes in place.
-            await blobClient.DownloadToAsync(localFileStream, cancellationToken);
+            await blobClient.DownloadToAsync(localPath, cancellationToken);
             return true;
         }
 

@@ -6,7 +6,6 @@ using Dispatch.DataSync.Application.Models;
 using Microsoft.Graph;
 using Azure.Identity;
 using Dispatch.DataSync.Domain.Exceptions;
-using Dispatch.DataSync.Domain.Utils;
 
 namespace Dispatch.DataSync.Infrastructure.Cloud
 {

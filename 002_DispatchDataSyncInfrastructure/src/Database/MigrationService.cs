@@ -42,7 +42,7 @@ public class MigrationService : IMigrationService
         // Every call shares one temp folder. DbUp reads the whole folder, so any .sql files left
         // there from an earlier download are also considered.
         var downloadPath = Path.Combine(Path.GetTempPath(), "datasync");
-        var sqlFiles = await _storage.DownloadAllAsync(migrationsPath, downloadPath, "sql", "/", cancellationToken);
+        var sqlFiles = await _storage.DownloadAllAsync(migrationsPath, downloadPath, "sql", cancellationToken: cancellationToken);
         // An empty download is only a warning. Schema changes are then silently missing from later
         // syncs.
         if (sqlFiles.Any())

@@ -2,9 +2,9 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Dispatch.DataSync.Application.Configuration;
 using Dispatch.DataSync.Application.Interfaces;
 using Dispatch.DataSync.Application.Models;
-using Dispatch.DataSync.Domain.Exceptions;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
+using Microsoft.Kiota.Abstractions.Authentication;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,14 +23,17 @@ public class DataSyncHubClient : IRealTimeClient
     private readonly IOptions<StorageOptions> _storageOptions;
     private readonly IStorageClient _storage;
     private readonly ILogger<DataSyncHubClient> _logger;
+    private readonly IAccessTokenProvider _tokenProvider;
     private HubConnection? _connection;
 
     public DataSyncHubClient(
         IOptions<ApiOptions> apiOptions,
         IOptions<StorageOptions> storageOptions,
         IStorageClient storage,
-        ILogger<DataSyncHubClient> logger)
+        ILogger<DataSyncHubClient> logger,
+        IAccessTokenProvider tokenProvider)
     {
+        _tokenProvider = tokenProvider;
         _apiOptions = apiOptions;
         _storageOptions = storageOptions;
         _storage = storage;
@@ -40,7 +43,7 @@ public class DataSyncHubClient : IRealTimeClient
     public async Task StartConnection(string tenantId, string operation, Action<bool, string?> callback, CancellationToken cancellationToken)
     {
         _connection = new HubConnectionBuilder()
-            .WithUrl(_apiOptions.Value.Url + "/status")
+            .WithUrl(_apiOptions.Value.Url + "/status", options => options.AccessTokenProvider = () => _tokenProvider.GetAuthorizationTokenAsync(new Uri(_apiOptions.Value.Url + "/status"), cancellationToken: cancellationToken)!)
             .WithAutomaticReconnect()
             .Build();
 
@@ -61,9 +64,8 @@ public class DataSyncHubClient : IRealTimeClient
             if (error != null)
             {
                 _logger.LogError("Server disconnected ({error}).", error.Message);
-                // The exception is thrown inside the Closed handler, so the StartConnection caller
-                // never receives it.
-                throw new DisconnectedException(error.Message, error);
+                // The caller waiting on the operation learns of the disconnection through the callback.
+                callback(false, $"Server disconnected ({error.Message})");
             }
 
             return Task.CompletedTask;

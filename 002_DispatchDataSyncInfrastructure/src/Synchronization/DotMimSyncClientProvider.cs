@@ -1,4 +1,4 @@
-using Dispatch.DataSync.Api.Client;
+using Dispatch.DataSync.Api;
 using Dispatch.DataSync.Application.Configuration;
 using Dispatch.DataSync.Application.Interfaces;
 using Dispatch.DataSync.Application.Models;

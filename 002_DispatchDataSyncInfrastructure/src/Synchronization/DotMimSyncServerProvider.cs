@@ -55,11 +55,10 @@ public class DotMimSyncServerProvider : ISynchronizationServerProvider
     public async Task CreateSnapshotAsync(string tenantId)
     {
         var args = new SyncParameters { { "TenantId", tenantId } };
-        // Progress&lt;T&gt; with an async lambda runs as async void: status updates are not
-        // awaited, may arrive out of order, and exceptions from them are not seen here.
-        var progress = new Progress<ProgressArgs>(async s =>
+        // SynchronousProgress waits for each status update, so none can arrive after the final status.
+        var progress = new SynchronousProgress<ProgressArgs>(s =>
         {
-            await _statusTracker.UpdateStatus(new SyncStatus(tenantId, "SnapshotInProgress", $"{s.ProgressPercentage:p}:  {s.TypeName}: {s.Message}"));
+            _statusTracker.UpdateStatus(new SyncStatus(tenantId, "SnapshotInProgress", $"{s.ProgressPercentage:p}:  {s.TypeName}: {s.Message}")).GetAwaiter().GetResult();
         });
 
         await _webServerAgent.RemoteOrchestrator.CreateSnapshotAsync(ScopeManager.CurrentScope, _webServerAgent.Setup, args, progress);
@@ -78,9 +77,9 @@ public class DotMimSyncServerProvider : ISynchronizationServerProvider
 
         var agent = new SyncAgent(serverSqlProvider, _webServerAgent.Provider, _webServerAgent.Options);
         var args = new SyncParameters { { "TenantId", tenantId } };
-        var progress = new Progress<ProgressArgs>(async s =>
+        var progress = new SynchronousProgress<ProgressArgs>(s =>
         {
-            await _statusTracker.UpdateStatus(new SyncStatus(tenantId, "ExportInProgress", $"{s.ProgressPercentage:p}:  {s.TypeName}: {s.Message}"));
+            _statusTracker.UpdateStatus(new SyncStatus(tenantId, "ExportInProgress", $"{s.ProgressPercentage:p}:  {s.TypeName}: {s.Message}")).GetAwaiter().GetResult();
         });
 
         await agent.SynchronizeAsync(ScopeManager.CurrentScope, _webServerAgent.Setup, SyncType.Normal, args, progress, cancellationToken);
@@ -88,14 +87,16 @@ public class DotMimSyncServerProvider : ISynchronizationServerProvider
 
     public async Task ApplySynchronizationAsync(string tenantId)
     {
-        // Registers a handler on the shared agent every time this is called, so every request
-        // after this also sets the tenant parameter.
-        _webServerAgent.OnHttpGettingRequest(args =>
+        // The handler on the shared agent lives for this request only and sets the tenant parameter
+        // of this request alone.
+        var httpContext = _httpContextAccessor.HttpContext;
+        using var _ = _webServerAgent.OnHttpGettingRequest(args =>
         {
-            args.Context.Parameters = new() { { "TenantId", tenantId } };
+            if (args.HttpContext == httpContext)
+                args.Context.Parameters = new() { { "TenantId", tenantId } };
         });
 
-        await _webServerAgent.HandleRequestAsync(_httpContextAccessor.HttpContext);
+        await _webServerAgent.HandleRequestAsync(httpContext);
     }
 
     public void DeleteSnapshotDataForTenant(string tenantId)
