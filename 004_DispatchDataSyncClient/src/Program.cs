@@ -25,7 +25,7 @@ if (command is not ("prepare" or "sync" or "export"))
     return 1;
 }
 
-var builder = Host.CreateApplicationBuilder(args);
+var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args, ContentRootPath = AppContext.BaseDirectory });
 // The infrastructure registers server-side services too; the client resolves only what it uses.
 builder.ConfigureContainer(new DefaultServiceProviderFactory());
 builder.Services.Configure<ApiOptions>(builder.Configuration.GetSection("Api"));
