@@ -202,6 +202,20 @@ public class DataSyncHubClientTests
         Assert.Equal("bacpac", File.ReadAllText(Directory.GetFiles(folder).Single()));
     }
 
+    [Theory]
+    [InlineData(null)]
+    [InlineData("/missing.bacpac")]
+    public async Task AnExportThatCannotBeDownloadedFailsTheWait(string? blob)
+    {
+        var container = await Hosts.ContainerAsync();
+        await using var hub = await HubAsync(new SyncStatus("acme", "ExportDone", blob == null ? null : container.Uri + blob));
+        var done = new TaskCompletionSource<bool>();
+
+        await Client(hub, Directory.CreateTempSubdirectory().FullName).StartConnection("acme", "export", (success, _) => done.SetResult(success), default);
+
+        Assert.False(await done.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+    }
+
     [Fact]
     public async Task AServerGoneForGoodFailsTheWait()
     {

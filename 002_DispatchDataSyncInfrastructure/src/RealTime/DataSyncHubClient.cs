@@ -82,9 +82,19 @@ public class DataSyncHubClient : IRealTimeClient
                     // The file name is built from local time to the minute. A second export for
                     // the same tenant in the same minute uses the same path.
                     var downloadPath = Path.Combine(_storageOptions.Value.BacpacExportPath, $"{update.TenantId}-export_{DateTime.Now:yyyy-MM-dd_HH-mm}.bacpac");
-                    // For ExportDone, the message is treated as the storage location of the export
-                    // and must be non-null.
-                    await _storage.DownloadAsync(update.Message!, downloadPath, cancellationToken);
+                    // For ExportDone, the message is the storage location of the export. A download
+                    // that fails, or finds no export there, fails the wait.
+                    try
+                    {
+                        if (!await _storage.DownloadAsync(update.Message!, downloadPath, cancellationToken))
+                            throw new FileNotFoundException($"No export found at {update.Message}.");
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError("Export download failed: {Message}", ex.Message);
+                        callback(false, ex.Message);
+                        break;
+                    }
                     _logger.LogInformation("Export finished! You can find the backup file at: {DownloadPath}", downloadPath);
                     callback(true, null);
                     break;
