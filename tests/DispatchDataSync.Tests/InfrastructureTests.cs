@@ -144,9 +144,10 @@ public class DotMimSyncClientProviderTests : IRealTimeClient, IMigrationService,
     }
 }
 
-public class BlobStorageTests
+public class BlobStorageTests : IStorageClient
 {
     private readonly BlobClientService _blobs = new(Hosts.ServerCredential);
+    private readonly List<string> _downloadFolders = [];
 
     [Fact]
     public async Task DownloadAllTakesEveryBlobOfTheExtension()
@@ -176,14 +177,26 @@ public class BlobStorageTests
     [Fact]
     public async Task MigrationsAreDownloadedThenAppliedToTheDatabase()
     {
-        var migrations = new MigrationService(Hosts.ServerSettings.GetConnectionString("SqlConnection")!, _blobs, NullLogger<MigrationService>.Instance);
+        var migrations = new MigrationService(Hosts.ServerSettings.GetConnectionString("SqlConnection")!, this, NullLogger<MigrationService>.Instance);
         await migrations.ApplyMigrations((await Hosts.ContainerAsync()).Uri.ToString());
 
-        var name = $"{Guid.NewGuid():N}.sql";
-        var container = await Hosts.ContainerAsync((name, "CREATE TABLE Accounts (Id INT);"));
-        await Assert.ThrowsAsync<SqlException>(() => migrations.ApplyMigrations(container.Uri.ToString()));
-        Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "datasync", name)));
+        foreach (var name in new[] { "001.sql", "002.sql" })
+        {
+            var container = await Hosts.ContainerAsync((name, "CREATE TABLE Accounts (Id INT);"));
+            await Assert.ThrowsAsync<SqlException>(() => migrations.ApplyMigrations(container.Uri.ToString()));
+        }
+        // DbUp reads the whole folder of a download: the last one holds its own script alone.
+        Assert.Equal(["002.sql"], Directory.GetFiles(_downloadFolders.Last()).Select(Path.GetFileName));
     }
+
+    public Task<IEnumerable<string>> DownloadAllAsync(string remotePath, string localPath, string extension = "", string prefix = "", CancellationToken cancellationToken = default)
+    {
+        _downloadFolders.Add(localPath);
+        return _blobs.DownloadAllAsync(remotePath, localPath, extension, prefix, cancellationToken);
+    }
+
+    public Task<bool> DownloadAsync(string remotePath, string localPath, CancellationToken cancellationToken = default) =>
+        _blobs.DownloadAsync(remotePath, localPath, cancellationToken);
 }
 
 public class DataSyncHubClientTests

@@ -39,9 +39,8 @@ public class MigrationService : IMigrationService
     public async Task ApplyMigrations(string migrationsPath, CancellationToken cancellationToken = default)
     {
         _log.LogInformation("Applying migration files if necessary...");
-        // Every call shares one temp folder. DbUp reads the whole folder, so any .sql files left
-        // there from an earlier download are also considered.
-        var downloadPath = Path.Combine(Path.GetTempPath(), "datasync");
+        // Every call downloads into a new temp folder of its own, as DbUp reads the whole folder.
+        var downloadPath = Directory.CreateTempSubdirectory("datasync").FullName;
         var sqlFiles = await _storage.DownloadAllAsync(migrationsPath, downloadPath, "sql", cancellationToken: cancellationToken);
         // An empty download is only a warning. Schema changes are then silently missing from later
         // syncs.
