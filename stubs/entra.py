@@ -5,7 +5,8 @@ replacement), behind an HTTPS proxy on 127.0.0.1:3128.
 Programs run with HTTPS_PROXY pointing here. CONNECT to login.microsoftonline.com or graph.microsoft.com
 is answered here, with the certificate that stubs/run makes from its own CA; every other name is refused.
 Sign-in: instance discovery, OpenID configuration, signing keys and the client-credentials token
-endpoint, for the app registrations of directory.json. Graph: the groups a directory object belongs to.
+endpoint, for the app registrations of directory.json. Graph: the groups a directory object belongs to,
+a group a page, with @odata.nextLink to the next page as Graph gives it for long lists.
 
   entra.py serve            runs the proxy
   entra.py token AUDIENCE   prints a token of the server's app registration for AUDIENCE
@@ -93,7 +94,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         url = urllib.parse.urlsplit(self.path)
         parts = url.path.strip("/").split("/")
         if self.headers["Host"].split(":")[0] == GRAPH:
-            return self.graph(parts)
+            return self.graph(parts, urllib.parse.parse_qs(url.query))
         base = f"https://{LOGIN}/{TENANT}"
         if url.path == "/common/discovery/instance":
             self.reply(200, {"tenant_discovery_endpoint": f"{base}/v2.0/.well-known/openid-configuration", "api-version": "1.1",
@@ -124,7 +125,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         audience = field("scope").split(" ")[0].removesuffix("/.default")
         self.reply(200, {"token_type": "Bearer", "expires_in": 3599, "ext_expires_in": 3599, "access_token": issue(field("client_id"), audience)})
 
-    def graph(self, parts):
+    def graph(self, parts, query):
         """GET /v1.0/users/{id}/memberOf/microsoft.graph.group, or graph.group for short"""
         auth = self.headers.get("Authorization", "")
         if not verified(auth.removeprefix("Bearer "), f"https://{GRAPH}"):
@@ -137,7 +138,11 @@ class Handler(http.server.BaseHTTPRequestHandler):
                                               "innerError": {"request-id": str(uuid.uuid4())}}})
         groups = [{"@odata.type": "#microsoft.graph.group", "id": g["id"], "displayName": g["displayName"]}
                   for g in DIRECTORY["groups"] if parts[2] in g["members"]]
-        self.reply(200, {"@odata.context": f"https://{GRAPH}/v1.0/$metadata#groups", "value": groups})
+        start = int(query.get("$skiptoken", ["0"])[0])
+        page = {"@odata.context": f"https://{GRAPH}/v1.0/$metadata#groups", "value": groups[start:start + 1]}
+        if start + 1 < len(groups):
+            page["@odata.nextLink"] = f"https://{GRAPH}/v1.0/users/{parts[2]}/memberOf/microsoft.graph.group?$skiptoken={start + 1}"
+        self.reply(200, page)
 
 
 class Server(socketserver.ThreadingMixIn, http.server.HTTPServer):

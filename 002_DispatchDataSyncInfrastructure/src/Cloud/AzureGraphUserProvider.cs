@@ -20,7 +20,7 @@ namespace Dispatch.DataSync.Infrastructure.Cloud
         public async Task<User> GetUserInfo(string userId)
         {
             // A new Graph client is built for every call.
-            var graphClient = new GraphServiceClient(_credential, [_azureAdOptions.Value.Scope]);
+            using var graphClient = new GraphServiceClient(_credential, [_azureAdOptions.Value.Scope]);
             var response = await graphClient!.Users[userId].MemberOf.GraphGroup.GetAsync();
             var groups = response?.Value;
             // Throws only when Graph returns no collection; an empty list still yields a User with
@@ -28,6 +28,13 @@ namespace Dispatch.DataSync.Infrastructure.Cloud
             if(groups == null)
             {
                 throw new InvalidUserException("User is not a member of any group.");
+            }
+
+            // Graph returns the groups a page at a time; the next link leads to the rest.
+            while (response?.OdataNextLink != null)
+            {
+                response = await graphClient.Users[userId].MemberOf.GraphGroup.WithUrl(response.OdataNextLink).GetAsync();
+                groups.AddRange(response?.Value ?? []);
             }
            
             // Groups is a lazy projection and is re-evaluated on each enumeration.
