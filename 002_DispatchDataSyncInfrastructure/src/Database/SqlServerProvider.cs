@@ -89,10 +89,13 @@ public class SqlServerProvider : ILocalDatabaseProvider, IDisposable
 
     public async Task DropAllTables()
     {
-        // This drops every user table in the current database. Only procedures with the datasync_
+        // This drops every user table in the current database, after the foreign keys between them so
+        // that no table is still referenced when it is dropped. Only procedures with the datasync_
         // prefix are dropped.
         string dropTablesSql = @"
             DECLARE @sql NVARCHAR(MAX) = N'';
+            SELECT @sql += 'ALTER TABLE [' + OBJECT_SCHEMA_NAME(parent_object_id) + '].[' + OBJECT_NAME(parent_object_id) + '] DROP CONSTRAINT [' + name + '];'
+            FROM sys.foreign_keys;
             SELECT @sql += 'DROP TABLE [' + SCHEMA_NAME(schema_id) + '].[' + name + '];'
             FROM sys.tables
             WHERE is_ms_shipped = 0;
