@@ -45,6 +45,18 @@ public class DotMimSyncServerProviderTests
     }
 
     [Fact]
+    public async Task AStatusThatCannotBePushedFailsTheSnapshot()
+    {
+        var provider = Hosts.ServerServices(new Unreachable(), _snapshots).GetRequiredService<ISynchronizationServerProvider>();
+        await Assert.ThrowsAsync<IOException>(() => provider.CreateSnapshotAsync("acme"));
+    }
+
+    private class Unreachable : IRealTimeStatusService
+    {
+        public Task PushStatus(SyncStatus status) => Task.FromException(new IOException("No subscriber reached."));
+    }
+
+    [Fact]
     public async Task ASyncRequestGetsTheTenantOfItsOwnCallerOnly()
     {
         var services = Hosts.ServerServices(new PushedStatuses(), _snapshots);
