@@ -23,8 +23,8 @@ namespace Dispatch.DataSync.Tests;
 public static class Hosts
 {
     public static readonly string Root = FindRoot(AppContext.BaseDirectory);
-    public static readonly IConfiguration ServerSettings = Settings("003_DispatchDataSyncServer");
-    public static readonly IConfiguration ClientSettings = Settings("004_DispatchDataSyncClient");
+    public static readonly IConfiguration ServerSettings = Settings("DispatchDataSyncServer");
+    public static readonly IConfiguration ClientSettings = Settings("DispatchDataSyncClient");
     public static readonly TokenCredential ServerCredential = Credential(ServerSettings.GetSection("AzureAd"));
     public static readonly TokenCredential ClientCredential = Credential(ClientSettings.GetSection("AzureAd"));
     public static readonly string StorageUri = ServerSettings["Storage:StorageUri"]!;
@@ -96,7 +96,7 @@ public static class Hosts
     public static async Task<(int ExitCode, string Output)> RunClientAsync(string command)
     {
         var output = new StringBuilder();
-        using var process = Start("004_DispatchDataSyncClient", command, output);
+        using var process = Start("DispatchDataSyncClient", command, output);
         await process.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromMinutes(2)).Token);
         return (process.ExitCode, output.ToString());
     }
@@ -121,12 +121,12 @@ public sealed class ServerFixture : IAsyncLifetime
     private Process? _process;
 
     public string Url { get; } = Hosts.ClientSettings["Api:Url"]!;
-    public string SnapshotsFolder { get; } = Path.GetFullPath(Path.Combine(Hosts.Root, "003_DispatchDataSyncServer", Hosts.ServerSettings["Storage:SnapshotsFolder"]!));
+    public string SnapshotsFolder { get; } = Path.GetFullPath(Path.Combine(Hosts.Root, "DispatchDataSyncServer", Hosts.ServerSettings["Storage:SnapshotsFolder"]!));
     public string Log { get { lock (_output) return _output.ToString(); } }
 
     public async Task InitializeAsync()
     {
-        _process = Hosts.Start("003_DispatchDataSyncServer", "--reset", _output);
+        _process = Hosts.Start("DispatchDataSyncServer", "--reset", _output);
         for (var i = 0; i < 300 && !Log.Contains("Application started"); i++)
         {
             Assert.False(_process.HasExited, Log);
