@@ -45,9 +45,9 @@ public class SynchronizationService : ISynchronizationService
         {
             await _syncStatusTracker.UpdateStatus(new SyncStatus(tenantId, "Cancelled", null));
         }
-        catch (Exception ce)
+        catch (Exception ex)
         {
-            await _syncStatusTracker.UpdateStatus(new SyncStatus(tenantId, "Failed", ce.Message));
+            await _syncStatusTracker.UpdateStatus(new SyncStatus(tenantId, "Failed", ex.Message));
         }
     }
 

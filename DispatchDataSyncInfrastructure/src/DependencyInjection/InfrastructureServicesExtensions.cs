@@ -57,7 +57,7 @@ public static class InfrastructureServicesExtensions
 
         // The same "SqlConnection" database is used for migrations and as the sync provider. Its
         // change tracking is managed by SqlServerProvider.
-        var clientProvider = new SqlSyncChangeTrackingProvider(builder.Configuration.GetConnectionString("SqlConnection")!)
+        var serverProvider = new SqlSyncChangeTrackingProvider(builder.Configuration.GetConnectionString("SqlConnection")!)
         {
             UseBulkOperations = true
         };
@@ -71,6 +71,6 @@ public static class InfrastructureServicesExtensions
             TransactionMode = TransactionMode.PerBatch,
             CleanFolder = true
         };
-        builder.Services.AddSyncServer(clientProvider, ScopeManager.BuildSetup(), options);
+        builder.Services.AddSyncServer(serverProvider, ScopeManager.BuildSetup(), options);
     }
 }

@@ -36,10 +36,9 @@ public class DotMimSyncClientProvider : ISynchronizationClientProvider
         _migrationService = migrationService;
         _logger = logger;
         _storage = storageOptions.Value;
-        var clientHandler = factory.CreateClient("DotMimAPI");
+        var httpClient = factory.CreateClient("DotMimAPI");
 
-        // Options
-        var proxyClientProvider = new WebRemoteOrchestrator($"{apiOptions.Value.Url}/api/sync", null, clientHandler);
+        var proxyClientProvider = new WebRemoteOrchestrator($"{apiOptions.Value.Url}/api/sync", null, httpClient);
 
         var sqlClientProvider = new SqlSyncChangeTrackingProvider(config.GetConnectionString("SqlConnection"))
         {
@@ -222,7 +221,7 @@ public class DotMimSyncClientProvider : ISynchronizationClientProvider
             // provision the scope based on the new scope's schema
             await _agent.LocalOrchestrator.ProvisionAsync(scopeInfo, SyncProvision.None, true, progress: _progress, cancellationToken: cancellationToken);
         }
-        catch (Dotmim.Sync.SyncException err)
+        catch (SyncException err)
         {
             throw new ProvisioningException("Provisining new scope failed.", err);
         }
