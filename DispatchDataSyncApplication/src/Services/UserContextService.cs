@@ -29,7 +29,7 @@ public class UserContextService : IUserContextService
             var datasyncGroup = userInfo.Groups.FirstOrDefault(g => g.Name.StartsWith("datasync-"))
                 ?? throw new InvalidUserException("User is not a member of a datasync-* group.");
             // The prefix is stripped to give the tenant id, e.g. "datasync-acme" becomes "acme".
-            TenantId = datasyncGroup.Name[("datasync-").Length..];
+            TenantId = datasyncGroup.Name["datasync-".Length..];
             TenantGroupId = datasyncGroup.Id;
         }
     }

@@ -21,7 +21,7 @@ namespace Dispatch.DataSync.Infrastructure.Cloud
         {
             // A new Graph client is built for every call.
             using var graphClient = new GraphServiceClient(_credential, [_azureAdOptions.Value.Scope]);
-            var response = await graphClient!.Users[userId].MemberOf.GraphGroup.GetAsync();
+            var response = await graphClient.Users[userId].MemberOf.GraphGroup.GetAsync();
             var groups = response?.Value;
             // Throws only when Graph returns no collection; an empty list still yields a User with
             // no groups.

@@ -38,7 +38,7 @@ public class SqlServerProvider : ILocalDatabaseProvider, IDisposable
 
         await OpenConnectionIfNecessaryAsync();
         using var cmd = _connection.CreateCommand();
-        cmd.CommandText = $"SELECT DB_ID(@dbName)";
+        cmd.CommandText = "SELECT DB_ID(@dbName)";
         cmd.Parameters.AddWithValue("@dbName", databaseName);
         var result = await cmd.ExecuteScalarAsync();
         return result != DBNull.Value && result != null;

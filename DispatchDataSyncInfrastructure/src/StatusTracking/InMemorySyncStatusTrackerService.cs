@@ -29,7 +29,7 @@ public class InMemorySyncStatusTrackerService : ISyncStatusTrackerService
     public Task EndSync(string tenantId)
     {
         // Removing the entry makes IsSyncInProgress false, so the tenant can be started again.
-        _taskStatuses.TryRemove(tenantId, out var _);
+        _taskStatuses.TryRemove(tenantId, out _);
         _logger.LogInformation("{TenantId} - Synchronization ended", tenantId);
         return Task.CompletedTask;
     }
